@@ -46,7 +46,7 @@ namespace Main
 
         private void InitializeKafka()
         {
-            string[] brokers = { "203.0.113.10:9092" };
+            string[] brokers = Properties.Settings.Default.KafkaBrokers.Split(',');
 
             string groupId = "group1";
             string topic = "garmetia.distribute.webaccount." + GlobalConf.accountSetting.UserInfo.UserId;

@@ -4,6 +4,7 @@ using Main.View;
 using NLog;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -83,13 +84,11 @@ namespace Main.handler
                 menu.Items.Add(new MenuItem() { Header = "收藏内容", Command = new CustomCommand(SavePage) });
 
                 // Only one toggle entry is added, chosen by the splitter's current visibility; if
-                // it is Hidden, neither entry appears.
-                if(tabWindow.toolboxSplitter.Visibility == Visibility.Collapsed)
+                // it is Hidden, or there is no tabWindow (UcMainWindow), neither entry appears.
+                if(tabWindow?.toolboxSplitter.Visibility == Visibility.Collapsed)
                 {
-                    // Requires tabWindow to be set before the first right-click, or this line
-                    // throws.
                     menu.Items.Add(new MenuItem() { Header = "打开工具栏(F4)", Command = new CustomCommand(OpenToolbox)});
-                } else if (tabWindow.toolboxSplitter.Visibility == Visibility.Visible)
+                } else if (tabWindow?.toolboxSplitter.Visibility == Visibility.Visible)
                 {
                     menu.Items.Add(new MenuItem() { Header = "关闭工具栏(F4)", Command = new CustomCommand(CloseToolbox)});
                 }
@@ -122,7 +121,12 @@ namespace Main.handler
 ";
             browser.GetBrowser().MainFrame.EvaluateScriptAsync(script).Wait();
         }
-        private void SavePage() { }
+        private void SavePage()
+        {
+            var wpfControl = (ChromiumWebBrowser)browser;
+            string name = string.Join("_", wpfControl.Title.Split(Path.GetInvalidFileNameChars()));
+            File.WriteAllText(Path.Combine(MyDownLoadFileHandler.DownloadPath, name + ".html"), wpfControl.GetSourceAsync().Result);
+        }
         private void CollectUrl() { }
         private void CollectWebsite() { }
         private void Reload()
@@ -146,7 +150,18 @@ namespace Main.handler
                 browser.Back();
             }
         }
-        private void DownloadImages() { }
+        private void DownloadImages()
+        {
+            string script = "Array.prototype.map.call(document.images, function (img) { return img.src; });";
+            JavascriptResponse response = browser.GetBrowser().MainFrame.EvaluateScriptAsync(script).Result;
+            if (response.Success)
+            {
+                foreach (object src in (IEnumerable<object>)response.Result)
+                {
+                    browser.GetBrowser().GetHost().StartDownload((string)src);
+                }
+            }
+        }
         private void DownloadVideos() { }
         private void OpenToolbox() { 
             tabWindow.SwitchToolbox();

@@ -9,6 +9,8 @@ namespace Main.handler
     /// </summary>
     public class MyDownLoadFileHandler : IDownloadHandler
     {
+        public static readonly string DownloadPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+
         public void OnBeforeDownload(IWebBrowser chromiumWebBrowser, IBrowser browser, DownloadItem downloadItem, IBeforeDownloadCallback callback)
         {
 
@@ -18,7 +20,7 @@ namespace Main.handler
                 {
                     // A null suggested name becomes empty, so the path ends at the Downloads
                     // folder; showDialog still lets the user pick the final location.
-                    callback.Continue(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", downloadItem.SuggestedFileName ?? string.Empty), showDialog: true);
+                    callback.Continue(Path.Combine(DownloadPath, downloadItem.SuggestedFileName ?? string.Empty), showDialog: true);
                 }
             }
         }
