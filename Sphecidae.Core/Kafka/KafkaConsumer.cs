@@ -49,7 +49,7 @@ namespace Sphecidae.Core.Kafka
                         {
                             onMessage(new KafkaResult(consumer, consumer.Consume()));
                         }
-                        catch (ConsumeException e)
+                        catch (KafkaException e)
                         {
                             log.Error(e, "kafka consume 异常");
                         }

@@ -1,52 +1,21 @@
-using CefSharp;
 using Newtonsoft.Json;
-using Sphecidae.Core.Entity;
+using Sphecidae.Main.script;
 using static Main.script.ScriptDelegateHelper;
 
 namespace Sphecidae.Core.JSInterface.Extends
 {
     /// <summary>
-    /// 注册为toolbox的JS对象
+    /// 注册为toolbox的JS对象：mainFrame的Tab、登录、账户调用，加上toolbox自身的调用
     /// </summary>
-    public class ToolboxScriptCallbackManager
+    public class ToolboxScriptCallbackManager : ScriptCallbackManager
     {
-        private readonly NewTabDelegate _NewTab;
-        private readonly UpdateLoginUserInfoDelegate _UpdateLoginUserInfo;
-
-        public AddWebAccountHandlerDelegate _AddWebAccountHandler;
-        public StartOpenAccountDelegate _StartOpenAccount;
         public CloseToolboxDelegate _CloseToolbox;
         public GetWebsiteInfo _GetWebsiteInfo;
         public GetMainUrl _GetMainUrl;
 
         public ToolboxScriptCallbackManager(NewTabDelegate newTab, UpdateLoginUserInfoDelegate updateLoginUserInfo)
+            : base(null, newTab, updateLoginUserInfo)
         {
-            _NewTab = newTab;
-            _UpdateLoginUserInfo = updateLoginUserInfo;
-        }
-
-        public void NewTab(string url)
-        {
-            _NewTab?.Invoke(url, RequestSessionSetting.GarmetiaUserSetting);
-        }
-
-        /// <param name="json">UserInfo</param>
-        public void UpdateLoginUserInfo(string json)
-        {
-            _UpdateLoginUserInfo?.Invoke(JsonConvert.DeserializeObject<UserInfo>(json));
-        }
-
-        /// <param name="json">WebAccountLoginDto</param>
-        /// <param name="callback">{code, message}</param>
-        public void AddWebAccount(string json, IJavascriptCallback callback)
-        {
-            _AddWebAccountHandler?.Invoke(JsonConvert.DeserializeObject<WebAccountLoginDto>(json), callback);
-        }
-
-        /// <param name="json">WebAccountLoginDto</param>
-        public void StartOpenAccount(string json)
-        {
-            _StartOpenAccount?.Invoke(JsonConvert.DeserializeObject<WebAccountLoginDto>(json));
         }
 
         public void CloseToolbox()
