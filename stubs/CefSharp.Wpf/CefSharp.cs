@@ -171,7 +171,7 @@ namespace CefSharp
 
     public enum CefFileDialogMode
     {
-        Open, OpenMultiple, OpenFolder, Save
+        Open
     }
 
     public enum CefFileDialogFlags
