@@ -165,7 +165,7 @@ namespace Main
                 BaseResponse<JObject> response = ContentDistributeService.SaveDistributeJob(jobId, "91", "设置错误！", new JObject(), GlobalConf.accountSetting.Token);
                 if (response.Code != 200)
                 {
-                    log.Error("更新job状态失败", response.Message);
+                    log.Error("更新job状态失败, message={0}", response.Message);
                 }
                 ReleaseMutex(offset);
                 return;
@@ -315,9 +315,10 @@ namespace Main
                         string script = webBrowser.JobScript[scriptId];
                         log.Debug("执行脚本 [{0}] \n {1}", scriptId, script);
                         Task<JavascriptResponse> task = this.webBrowser.GetBrowser().MainFrame.EvaluateScriptAsync(script);
-                        task.Wait();
-                        scriptCallbackManager.UpdateJobInfo(JsonConvert.SerializeObject(new { log = new[] { new { type = (task.IsFaulted || !task.Result.Success) ? "danger" : "info", message = string.Format("execute script {0} , Success={1}, Result={2}", scriptId, task.Result.Success, task.Result.Message), time = DateTime.Now.ToShortTimeString() } } }));
-                        log.Debug("action {0} task IsCompleted={1}, IsFaulted={2}, IsCanceled={3}, Status={4}, Result.Message={5}, Result.Success={6}  ", scriptId, task.IsCompleted, task.IsFaulted, task.IsCanceled, task.Status, task.Result.Message, task.Result.Success);
+                        Task.WaitAny(task);
+                        JavascriptResponse response = task.Status == TaskStatus.RanToCompletion ? task.Result : new JavascriptResponse() { Success = false, Message = task.Exception?.GetBaseException().Message };
+                        scriptCallbackManager.UpdateJobInfo(JsonConvert.SerializeObject(new { log = new[] { new { type = (task.IsFaulted || !response.Success) ? "danger" : "info", message = string.Format("execute script {0} , Success={1}, Result={2}", scriptId, response.Success, response.Message), time = DateTime.Now.ToShortTimeString() } } }));
+                        log.Debug("action {0} task IsCompleted={1}, IsFaulted={2}, IsCanceled={3}, Status={4}, Result.Message={5}, Result.Success={6}  ", scriptId, task.IsCompleted, task.IsFaulted, task.IsCanceled, task.Status, response.Message, response.Success);
 
                     }
                     else if (string.Equals(actionType, "wait"))
@@ -398,10 +399,11 @@ namespace Main
         private void ButtonTest_OnClick(object sender, RoutedEventArgs e)
         {
             Task<JavascriptResponse> task = this.webBrowser.GetBrowser().MainFrame.EvaluateScriptAsync(TextTestScript.Text);
-            task.Wait();
+            Task.WaitAny(task);
+            JavascriptResponse response = task.Status == TaskStatus.RanToCompletion ? task.Result : new JavascriptResponse() { Success = false, Message = task.Exception?.GetBaseException().Message };
 
-            log.Debug("action task IsCompleted={0}, IsFaulted={1}, IsCanceled={2}, Status={3}, Result.Message={4}, Result.Success={5}  ", task.IsCompleted, task.IsFaulted, task.IsCanceled, task.Status, task.Result.Message, task.Result.Success);
-            TextTestResult.Text = string.Format("脚本调用结束，success：{0}, message={1}, result={2}", task.Result.Success, task.Result.Message, task.Result.Result);
+            log.Debug("action task IsCompleted={0}, IsFaulted={1}, IsCanceled={2}, Status={3}, Result.Message={4}, Result.Success={5}  ", task.IsCompleted, task.IsFaulted, task.IsCanceled, task.Status, response.Message, response.Success);
+            TextTestResult.Text = string.Format("脚本调用结束，success：{0}, message={1}, result={2}", response.Success, response.Message, response.Result);
         }
 
         private void DistributeTaskWindow_OnKeyDown(object sender, KeyEventArgs e)
@@ -414,7 +416,7 @@ namespace Main
 
         private void ButtonShowJobInfo_OnClick(object sender, RoutedEventArgs e)
         {
-            this.TextTestResult.Text += "\n" + JsonConvert.SerializeObject(scriptCallbackManager.jobScriptInfo);
+            this.TextTestResult.Text += "\n" + JsonConvert.SerializeObject(scriptCallbackManager?.jobScriptInfo);
         }
 
 

@@ -14,6 +14,8 @@ using Sphecidae.Main.script;
 using System;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using static Main.script.ScriptDelegateHelper;
@@ -276,7 +278,7 @@ namespace Main.View
 })();
 ";
             var evaluateScriptTask = mainBrowser.GetBrowser().MainFrame.EvaluateScriptAsync(script);//异步
-            evaluateScriptTask.Wait();
+            Task.WaitAny(evaluateScriptTask);
             JObject result = new JObject();
             if (evaluateScriptTask.IsFaulted || !evaluateScriptTask.Result.Success)
             {
@@ -412,6 +414,11 @@ namespace Main.View
 
         public static String UnicodeToString(string srcText)
         {
+            //只解码整串都是 \uXXXX 形式的值，其余原样返回
+            if (!Regex.IsMatch(srcText, @"^(.u[0-9a-fA-F]{4})+$"))
+            {
+                return srcText;
+            }
             try
             {
                 string dst = "";
