@@ -118,7 +118,7 @@ namespace Main
                         DistributeJob(jobId, webAccountId, cookieData, jobInfo);
 
                         log.Debug("task finished1, Offset={0}, Key={1}", result.Offset, result.Key);
-                    }), new object[0]);
+                    }));
 
                     log.Debug("task finished2, Offset={0}, Key={1}", result.Offset, result.Key);
 
@@ -127,8 +127,7 @@ namespace Main
                 {
                     try
                     {
-                        JObject resultData = new JObject();
-                        ContentDistributeService.SaveDistributeJob(jobId, "91", e.Message, resultData, GlobalConf.accountSetting.Token);
+                        ContentDistributeService.SaveDistributeJob(jobId, "91", e.Message, new JObject(), GlobalConf.accountSetting.Token);
                     }
                     catch (Exception e1)
                     {
@@ -274,13 +273,13 @@ namespace Main
                         //两个 event
                         int waitTimeSeconds = timeouts[0] > timeouts[1] ? timeouts[0] : timeouts[1];
                         log.Debug("wait all start [0] [1], max wait {0}s", waitTimeSeconds);
-                        WaitHandle.WaitAll(manualResetEvents, (int)(waitTimeSeconds * 1000));
+                        WaitHandle.WaitAll(manualResetEvents, waitTimeSeconds * 1000);
                         log.Debug("wait all end [0] [1]");
                     }
                     else if (manualResetEvents[0] != null)
                     {
                         log.Debug("wait all start [0], max wait {0}s", timeouts[0]);
-                        WaitHandle.WaitAll(new ManualResetEvent[] { manualResetEvents[0] }, (int)(timeouts[0] * 1000));
+                        WaitHandle.WaitAll(new ManualResetEvent[] { manualResetEvents[0] }, timeouts[0] * 1000);
                         log.Debug("wait all end [0]");
                     }
 

@@ -356,10 +356,9 @@ namespace Main.View
                 cookie.Name = cookieInfo["Name"].ToString();
                 
                 //确保中文不乱码
-                var cookieValue = UnicodeToString(cookieInfo["Value"].ToString());
-                cookie.Value = cookieValue;
-                cookie.HttpOnly = cookieInfo["HttpOnly"] != null && "true".Equals(cookieInfo["HttpOnly"].ToString()) ? true : false;
-                cookie.Secure = cookieInfo["Secure"] != null && "true".Equals(cookieInfo["Secure"].ToString()) ? true : false;
+                cookie.Value = UnicodeToString(cookieInfo["Value"].ToString());
+                cookie.HttpOnly = cookieInfo["HttpOnly"] != null && "true".Equals(cookieInfo["HttpOnly"].ToString());
+                cookie.Secure = cookieInfo["Secure"] != null && "true".Equals(cookieInfo["Secure"].ToString());
                 if (cookieInfo["Creation"] != null && !string.IsNullOrWhiteSpace(cookieInfo["Creation"].ToString()))
                 {
                     cookie.Creation = DateTime.Parse(cookieInfo["Creation"].ToString());
@@ -426,12 +425,11 @@ namespace Main.View
                 int len = srcText.Length / 6;
                 for (int i = 0; i <= len - 1; i++)
                 {
-                    string str = "";
-                    str = src.Substring(0, 6).Substring(2);
+                    string str = src.Substring(0, 6).Substring(2);
                     src = src.Substring(6);
                     byte[] bytes = new byte[2];
-                    bytes[1] = byte.Parse(int.Parse(str.Substring(0, 2), System.Globalization.NumberStyles.HexNumber).ToString());
-                    bytes[0] = byte.Parse(int.Parse(str.Substring(2, 2), System.Globalization.NumberStyles.HexNumber).ToString());
+                    bytes[1] = byte.Parse(str.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
+                    bytes[0] = byte.Parse(str.Substring(2, 2), System.Globalization.NumberStyles.HexNumber);
                     dst += Encoding.Unicode.GetString(bytes);
                 }
                 return dst;

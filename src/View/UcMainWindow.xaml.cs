@@ -190,8 +190,8 @@ namespace Main.View
                     Name = p["Name"].ToString(),
                     Value = p["Value"].ToString(),
 
-                    HttpOnly = p["HttpOnly"] != null && "true".Equals(p["HttpOnly"].ToString()) ? true : false,
-                    Secure = p["Secure"] != null && "true".Equals(p["Secure"].ToString()) ? true : false,
+                    HttpOnly = p["HttpOnly"] != null && "true".Equals(p["HttpOnly"].ToString()),
+                    Secure = p["Secure"] != null && "true".Equals(p["Secure"].ToString()),
                 };
                 if (p["Creation"] != null
                     && !string.IsNullOrWhiteSpace(p["Creation"].ToString()))
