@@ -179,36 +179,36 @@ namespace Main.View
 
         private void ResumeCookie(ICookieManager cookieManager, string url, string cookieData)
         {
-            JArray j = JArray.Parse(cookieData);
-            foreach (var p in j)
+            JArray cookieArr = JArray.Parse(cookieData);
+            foreach (var cookieInfo in cookieArr)
             {
                 var cookie = new Cookie
                 {
-                    Domain = p["Domain"].ToString(),
+                    Domain = cookieInfo["Domain"].ToString(),
 
-                    Path = p["Path"].ToString(),
-                    Name = p["Name"].ToString(),
-                    Value = p["Value"].ToString(),
+                    Path = cookieInfo["Path"].ToString(),
+                    Name = cookieInfo["Name"].ToString(),
+                    Value = cookieInfo["Value"].ToString(),
 
-                    HttpOnly = p["HttpOnly"] != null && "true".Equals(p["HttpOnly"].ToString()),
-                    Secure = p["Secure"] != null && "true".Equals(p["Secure"].ToString()),
+                    HttpOnly = cookieInfo["HttpOnly"] != null && "true".Equals(cookieInfo["HttpOnly"].ToString()),
+                    Secure = cookieInfo["Secure"] != null && "true".Equals(cookieInfo["Secure"].ToString()),
                 };
-                if (p["Creation"] != null
-                    && !string.IsNullOrWhiteSpace(p["Creation"].ToString()))
+                if (cookieInfo["Creation"] != null
+                    && !string.IsNullOrWhiteSpace(cookieInfo["Creation"].ToString()))
                 {
-                    cookie.Creation = DateTime.Parse(p["Creation"].ToString());
+                    cookie.Creation = DateTime.Parse(cookieInfo["Creation"].ToString());
                 }
 
-                if (p["LastAccess"] != null
-                   && !string.IsNullOrWhiteSpace(p["LastAccess"].ToString()))
+                if (cookieInfo["LastAccess"] != null
+                   && !string.IsNullOrWhiteSpace(cookieInfo["LastAccess"].ToString()))
                 {
-                    cookie.LastAccess = DateTime.Parse(p["LastAccess"].ToString());
+                    cookie.LastAccess = DateTime.Parse(cookieInfo["LastAccess"].ToString());
                 }
 
-                if (p["Expires"] != null
-                    && !string.IsNullOrWhiteSpace(p["Expires"].ToString()))
+                if (cookieInfo["Expires"] != null
+                    && !string.IsNullOrWhiteSpace(cookieInfo["Expires"].ToString()))
                 {
-                    cookie.Expires = DateTime.Parse(p["Expires"].ToString());
+                    cookie.Expires = DateTime.Parse(cookieInfo["Expires"].ToString());
                 }
 
                 cookieManager.SetCookieAsync(url, cookie).Wait();
