@@ -29,12 +29,12 @@ namespace Main.View
     {
         static Logger log = LogManager.GetCurrentClassLogger();
 
-        public Main.script.ScriptDelegateHelper.MainTabTitleSettingDelegate _MainTabTitleSetting;
-        public Main.script.ScriptDelegateHelper.MainTabUrlSettingDelegate _MainTabUrlSetting;
-        public Main.script.ScriptDelegateHelper.NewTabDelegate _NewTab;
-        public Main.script.ScriptDelegateHelper.UpdateLoginUserInfoDelegate _UpdateLoginUserInfo;
-        public Main.script.ScriptDelegateHelper.AddWebAccountHandlerDelegate _AddWebAccountHandler;
-        public Main.script.ScriptDelegateHelper.StartOpenAccountDelegate _StartOpenAccount;
+        public ScriptDelegateHelper.MainTabTitleSettingDelegate _MainTabTitleSetting;
+        public ScriptDelegateHelper.MainTabUrlSettingDelegate _MainTabUrlSetting;
+        public ScriptDelegateHelper.NewTabDelegate _NewTab;
+        public ScriptDelegateHelper.UpdateLoginUserInfoDelegate _UpdateLoginUserInfo;
+        public ScriptDelegateHelper.AddWebAccountHandlerDelegate _AddWebAccountHandler;
+        public ScriptDelegateHelper.StartOpenAccountDelegate _StartOpenAccount;
 
         /// <summary>
         /// Tab序号
