@@ -44,7 +44,7 @@ namespace Main.script
         /// <summary>
         /// 释放mutex（回调委托）
         /// </summary>
-        /// <param name="offset">释放mutex，并设置白名单的偏移天数</param>
+        /// <param name="offset">处理结束的kafka消息offset</param>
         public delegate void ReleaseMutexDelegate(long offset);
 
         /// <summary>
